@@ -157,7 +157,8 @@ namespace SaBiNA
             short n = Int16.Parse(s);
             short m = Int16.Parse(ss);
             if (m == 0) status = "no data found";
-            status = "Done";
+            else
+                status = "Done";
             for (int i = 0; i < Math.Min((int)m, 7); i++)
             {
                 int v = 0;
@@ -176,6 +177,7 @@ namespace SaBiNA
                         default:
                             bb = doc.GetElementsByTagName("entry")[i].Attributes[j].Name;
                             s = doc.GetElementsByTagName("entry")[i].Attributes[j].Value;
+                            Console.WriteLine(bb + " " + s);
                             v++;
                             break;
                     }
