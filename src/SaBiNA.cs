@@ -28,10 +28,10 @@ namespace SaBiNA
                     using (HttpClient client = new HttpClient())
                     {
                         client.BaseAddress = new Uri(server);
-                        running = true;
                         status = "uploading spectra: " + filename;
                         if (filename.ToLower().EndsWith(".nir") || filename.ToLower().EndsWith(".spc") || filename.ToLower().EndsWith(".spectra"))
                         {
+                            running = true;
                             string flna = filename.Replace("\\", "/");
                             MultipartFormDataContent mpc = new MultipartFormDataContent();
                             mpc.Add(new ByteArrayContent(File.ReadAllBytes(filename)), "\"File\"", "\"" + flna.Substring(flna.LastIndexOf("/") + 1).Replace(" ", "_") + "\"");
@@ -53,6 +53,7 @@ namespace SaBiNA
             catch (Exception)
             {
                 errormessage = "upload error";
+                running = false;
             }
         }
 
@@ -74,7 +75,7 @@ namespace SaBiNA
                     client.BaseAddress = new Uri(server);
                     MultipartFormDataContent mpc = new MultipartFormDataContent();
                     status = "predicting spectra";
-                    string mess = @"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=runPrediction" + "&filename=" + filesent;
+                    string mess = @"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=runPrediction" + "&filename=" + Uri.EscapeDataString(filesent);
                     Console.WriteLine(mess);
                     HttpResponseMessage result = await client.PostAsync(mess, mpc);
                     string resultContent = await result.Content.ReadAsStringAsync();
@@ -118,8 +119,10 @@ namespace SaBiNA
                     if (ouut != null)
                     {
                         read = Encoding.ASCII.GetString(ouut);
+                        status = "results available";
                     }
-                    status = "results available";
+                    else
+                        errormessage = "read results error";
                     running = false;
                 }
             }
@@ -145,6 +148,7 @@ namespace SaBiNA
                         {
                             if ((doc.ChildNodes[k].ChildNodes[y].FirstChild != null) && (doc.ChildNodes[k].ChildNodes[y].FirstChild.FirstChild.Value.Length > 0))
                             {
+                                status = "no data found";
                                 return;
                             }
                         }
@@ -277,8 +281,10 @@ namespace SaBiNA
                         if (ouut != null)
                         {
                             read = Encoding.ASCII.GetString(ouut);
+                            status = "retrieved models: " + sn;
                         }
-                        status = "retrieved models: " + sn;
+                        else
+                            errormessage = "read error";
                         running = false;
                     }
                 }
@@ -286,6 +292,7 @@ namespace SaBiNA
             catch (Exception)
             {
                 errormessage = "read error";
+                running = false;
             }
         }
 
@@ -387,7 +394,7 @@ namespace SaBiNA
             catch (Exception)
             {
             }
-            return new byte[1];
+            return null;
         }
         static private byte[] Decompress(byte[] gzip)
         {

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace SaBiNA.Tests
@@ -109,6 +110,7 @@ namespace SaBiNA.Tests
             await SaBiNA.UploadSpectra();
             Assert.Equal("", SaBiNA.pc);
             Assert.Equal("uploading spectra: " + file, SaBiNA.status);
+            RunWorker(SaBiNA.BackgroundPrediction);
         }
 
         [Fact]
@@ -145,10 +147,36 @@ namespace SaBiNA.Tests
             SaBiNA.server = "http://127.0.0.1:" + FreePort();
             await SaBiNA.UploadSpectra();
             Assert.Equal("upload error", SaBiNA.errormessage);
+            RunWorker(SaBiNA.BackgroundPrediction);
             await SaBiNA.ReadModelsAsync();
             Assert.Equal("read error", SaBiNA.errormessage);
+            RunWorker(SaBiNA.BackgroundReadModels);
             await SaBiNA.SendInstAccAsync();
             Assert.Equal("sent error", SaBiNA.errormessage);
+        }
+
+        [Fact]
+        public async Task AnswersWithoutResultsEndTheJobsWithoutResults()
+        {
+            string url = "http://127.0.0.1:" + FreePort();
+            string answer = "<block>not base64</block>";
+            WebApplication server = WebApplication.Create(new[] { "--urls", url });
+            server.MapPost("/unet/UnetServlet", () => answer);
+            await server.StartAsync();
+            SaBiNA.server = url;
+            Spectrum("PT_spectrum.nir", "1 2 3");
+            await SaBiNA.UploadSpectra();
+            RunWorker(SaBiNA.BackgroundPrediction);
+            Assert.Equal("read results error", SaBiNA.errormessage);
+            Assert.Equal("retrieving results", SaBiNA.status);
+            await SaBiNA.ReadModelsAsync();
+            Assert.Equal("read error", SaBiNA.errormessage);
+            // <unet><errors><error>no access</error></errors></unet> as a block
+            answer = "<block>eJyzKc1LLbGzSS0qyi8qhtJ2efkKicnJqcXFNvoQASgNVKAPVg8AKKAT3w==</block>";
+            await SaBiNA.UploadSpectra();
+            RunWorker(SaBiNA.BackgroundPrediction);
+            Assert.Equal("no data found", SaBiNA.status);
+            await server.StopAsync();
         }
     }
 }
