@@ -67,7 +67,6 @@ namespace SaBiNA
         {
             try
             {
-                DateTime dt = DateTime.Now;
                 time = 0;
                 using (HttpClient client = new HttpClient())
                 {
@@ -78,7 +77,7 @@ namespace SaBiNA
                     string mess = @"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=runPrediction" + "&filename=" + Uri.EscapeDataString(filesent);
                     Console.WriteLine(mess);
                     HttpResponseMessage result = await client.PostAsync(mess, mpc);
-                    string resultContent = await result.Content.ReadAsStringAsync();
+                    await result.Content.ReadAsStringAsync();
                     status = "predicted spectra";
                     running = false;
                 }
@@ -110,8 +109,6 @@ namespace SaBiNA
                     HttpResponseMessage result = await client.PostAsync(mess, mpc);
                     string bb = await result.Content.ReadAsStringAsync();
                     int ss = bb.IndexOf("<block>");
-                    int ll = bb.IndexOf("</block>");
-                    int l = bb.Length;
                     string bbb = bb.Substring(bb.IndexOf("<block>") + 7, bb.IndexOf("</block>") - ss - 7);
                     string bbbb = bbb.Replace('-', '+').Replace('_', '/');
                     byte[] inn = Base64Decode(bbbb);
@@ -165,7 +162,6 @@ namespace SaBiNA
                 status = "Done";
             for (int i = 0; i < Math.Min((int)m, 7); i++)
             {
-                int v = 0;
                 for (int j = 0; j < Math.Min((int)n, 25); j++)
                 {
                     switch (j)
@@ -182,7 +178,6 @@ namespace SaBiNA
                             bb = doc.GetElementsByTagName("entry")[i].Attributes[j].Name;
                             s = doc.GetElementsByTagName("entry")[i].Attributes[j].Value;
                             Console.WriteLine(bb + " " + s);
-                            v++;
                             break;
                     }
                 }
@@ -272,8 +267,6 @@ namespace SaBiNA
                         HttpResponseMessage result = await client.PostAsync(@"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=getinstrument&sn=" + sn, mpc);
                         string bb = await result.Content.ReadAsStringAsync();
                         int ss = bb.IndexOf("<block>");
-                        int ll = bb.IndexOf("</block>");
-                        int l = bb.Length;
                         string bbb = bb.Substring(bb.IndexOf("<block>") + 7, bb.IndexOf("</block>") - ss - 7);
                         string bbbb = bbb.Replace('-', '+').Replace('_', '/');
                         byte[] inn = Base64Decode(bbbb);
@@ -346,7 +339,6 @@ namespace SaBiNA
         {
             try
             {
-                DateTime dt = DateTime.Now;
                 time = 0;
                 if (network != "")
                 {
@@ -358,7 +350,7 @@ namespace SaBiNA
                         status = "sending accuracy data";
                         string bb = String.Join("*", array);
                         HttpResponseMessage result = await client.PostAsync(@"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=setInstrumentEntry&sn=" + sn + "&array=" + bb.Replace(",", "."), mpc);
-                        string resultContent = await result.Content.ReadAsStringAsync();
+                        await result.Content.ReadAsStringAsync();
                         status = "sent accuracy data";
                         running = false;
                     }
@@ -388,8 +380,7 @@ namespace SaBiNA
         {
             try
             {
-                var base64EncodedBytes = System.Convert.FromBase64String(base64EncodedData);
-                return base64EncodedBytes;
+                return Convert.FromBase64String(base64EncodedData);
             }
             catch (Exception)
             {
@@ -420,7 +411,6 @@ namespace SaBiNA
                             }
                         }
                         while (count > 0);
-                        string bb1 = memory.ToString();
                         return memory.ToArray();
                     }
                 }
