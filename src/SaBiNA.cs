@@ -107,15 +107,15 @@ namespace SaBiNA
                     string mess = @"/unet/UnetServlet?n="+network+@"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=getproductentries&fromdate=" + string.Format("{0:yyyy-MM-dd}", dt) + "&code=" + pc + "&ignore=true" + "&selInst=" + sn + "&limit=1&ss=";
                     Console.WriteLine(mess);
                     HttpResponseMessage result = await client.PostAsync(mess, mpc);
-                    string bb = await result.Content.ReadAsStringAsync();
-                    int ss = bb.IndexOf("<block>");
-                    string bbb = bb.Substring(bb.IndexOf("<block>") + 7, bb.IndexOf("</block>") - ss - 7);
-                    string bbbb = bbb.Replace('-', '+').Replace('_', '/');
-                    byte[] inn = Base64Decode(bbbb);
-                    byte[] ouut = Decompress(inn);
-                    if (ouut != null)
+                    string resultContent = await result.Content.ReadAsStringAsync();
+                    int start = resultContent.IndexOf("<block>");
+                    string block = resultContent.Substring(start + 7, resultContent.IndexOf("</block>") - start - 7);
+                    string base64 = block.Replace('-', '+').Replace('_', '/');
+                    byte[] compressed = Base64Decode(base64);
+                    byte[] decompressed = Decompress(compressed);
+                    if (decompressed != null)
                     {
-                        read = Encoding.ASCII.GetString(ouut);
+                        read = Encoding.ASCII.GetString(decompressed);
                         status = "results available";
                     }
                     else
@@ -152,7 +152,7 @@ namespace SaBiNA
                     }
                 }
             }
-            string bb = doc.GetElementsByTagName("getproductentries")[0].Attributes[0].Name;
+            string name = doc.GetElementsByTagName("getproductentries")[0].Attributes[0].Name;
             string s = doc.GetElementsByTagName("getproductentries")[0].Attributes[0].Value;
             string ss = doc.GetElementsByTagName("getproductentries")[0].Attributes[1].Value;
             short n = Int16.Parse(s);
@@ -175,9 +175,9 @@ namespace SaBiNA
                         case 8: break;
                         case 9: break;
                         default:
-                            bb = doc.GetElementsByTagName("entry")[i].Attributes[j].Name;
+                            name = doc.GetElementsByTagName("entry")[i].Attributes[j].Name;
                             s = doc.GetElementsByTagName("entry")[i].Attributes[j].Value;
-                            Console.WriteLine(bb + " " + s);
+                            Console.WriteLine(name + " " + s);
                             break;
                     }
                 }
@@ -265,15 +265,15 @@ namespace SaBiNA
                         status = "sending read request: " + filename;
                         MultipartFormDataContent mpc = new MultipartFormDataContent();
                         HttpResponseMessage result = await client.PostAsync(@"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=getinstrument&sn=" + sn, mpc);
-                        string bb = await result.Content.ReadAsStringAsync();
-                        int ss = bb.IndexOf("<block>");
-                        string bbb = bb.Substring(bb.IndexOf("<block>") + 7, bb.IndexOf("</block>") - ss - 7);
-                        string bbbb = bbb.Replace('-', '+').Replace('_', '/');
-                        byte[] inn = Base64Decode(bbbb);
-                        byte[] ouut = Decompress(inn);
-                        if (ouut != null)
+                        string resultContent = await result.Content.ReadAsStringAsync();
+                        int start = resultContent.IndexOf("<block>");
+                        string block = resultContent.Substring(start + 7, resultContent.IndexOf("</block>") - start - 7);
+                        string base64 = block.Replace('-', '+').Replace('_', '/');
+                        byte[] compressed = Base64Decode(base64);
+                        byte[] decompressed = Decompress(compressed);
+                        if (decompressed != null)
                         {
-                            read = Encoding.ASCII.GetString(ouut);
+                            read = Encoding.ASCII.GetString(decompressed);
                             status = "retrieved models: " + sn;
                         }
                         else
@@ -348,8 +348,8 @@ namespace SaBiNA
                         client.BaseAddress = new Uri(server);
                         MultipartFormDataContent mpc = new MultipartFormDataContent();
                         status = "sending accuracy data";
-                        string bb = String.Join("*", array);
-                        HttpResponseMessage result = await client.PostAsync(@"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=setInstrumentEntry&sn=" + sn + "&array=" + bb.Replace(",", "."), mpc);
+                        string values = String.Join("*", array);
+                        HttpResponseMessage result = await client.PostAsync(@"/unet/UnetServlet?n=" + network + @"&v=2.0.0&p=PASSWORD_PLACEHOLDER&job=setInstrumentEntry&sn=" + sn + "&array=" + values.Replace(",", "."), mpc);
                         await result.Content.ReadAsStringAsync();
                         status = "sent accuracy data";
                         running = false;
@@ -387,13 +387,13 @@ namespace SaBiNA
             }
             return null;
         }
-        static private byte[] Decompress(byte[] gzip)
+        static private byte[] Decompress(byte[] zlib)
         {
             try
             {
-                byte[] bb = new byte[gzip.Length - 2];
-                for (int i = 2; i < gzip.Length; i++) bb[i - 2] = gzip[i];
-                using (DeflateStream stream = new DeflateStream(new MemoryStream(bb), CompressionMode.Decompress))
+                byte[] deflated = new byte[zlib.Length - 2];
+                for (int i = 2; i < zlib.Length; i++) deflated[i - 2] = zlib[i];
+                using (DeflateStream stream = new DeflateStream(new MemoryStream(deflated), CompressionMode.Decompress))
                 {
                     const int size = 4870;
                     byte[] buffer = new byte[size];
